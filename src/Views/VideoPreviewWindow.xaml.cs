@@ -115,6 +115,7 @@ public partial class VideoPreviewWindow : Window
 
         Topmost = true;
         Activate();
+        Topmost = false;
         Focus();
     }
 
