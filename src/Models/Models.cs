@@ -2,8 +2,6 @@
  * Sealed positional records that carry teacher commands to the student agent; they hold data only
  * and compare by value.
  */
-using System.Text.Json;
-
 namespace ClassroomStudentRunner.Models;
 
 /// <summary>

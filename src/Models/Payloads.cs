@@ -3,8 +3,6 @@
  * CommandId; both quiz records carry QuizSessionId, QuestionIndex and RemainingLives, so a
  * question message can be tied to its quiz.
  */
-using System.Text.Json.Serialization;
-
 namespace ClassroomStudentRunner.Models;
 
 public sealed record OpenPresetPayload(string CommandId, string PresetId);

@@ -9,7 +9,6 @@
  * Downloads under a safe, unused name. Limits and user mistakes throw with Korean messages that
  * YouTubeDownloadWindow shows as they are; cancellation kills the running tool.
  */
-using System.Net.Http;
 using System.Text.Json;
 using System.Diagnostics;
 using System.Globalization;
